@@ -48,7 +48,7 @@ static class SelfTest
                 wire.Text(4, "RELEASE").GetAwaiter().GetResult();
                 ms.Position = 0;
                 var packet = wire.Read().GetAwaiter().GetResult();
-                Assert(packet.Type == 4 && Encoding.UTF8.GetString(packet.Bytes) == "RELEASE", "protocolo roundtrip");
+                Assert(packet.Type == 4 && Encoding.UTF8.GetString(packet.Payload) == "RELEASE", "protocolo roundtrip");
                 // Reuses the same stream: it is emptied and rewritten so the next Read sees only
                 // the oversized header.
                 ms.SetLength(0);
@@ -105,7 +105,7 @@ static class SelfTest
                 // Two writes check that chunks are joined in order into one file.
                 files.Write(expected[..1]); files.Write(expected[1..]); files.End();
                 var completed = files.Complete();
-                Assert(completed.Paths.Count == 1 && File.ReadAllBytes(completed.Paths[0]).SequenceEqual(expected), "transferência preserva o nome e os bytes");
+                Assert(completed.Files.Count == 1 && File.ReadAllBytes(completed.Files[0]).SequenceEqual(expected), "transferência preserva o nome e os bytes");
                 files.Begin();
                 // Declares 4 bytes but writes 3, so the transfer never completes.
                 files.Start(JsonSerializer.SerializeToUtf8Bytes(new TransferHeader("incompleto.txt", 4)));
@@ -155,7 +155,7 @@ static class SelfTest
                     using var wire = new Wire(ssl);
                     var packet = await wire.Read(timeout.Token);
                     if (packet.Type != 1) throw new Exception("Tipo de autenticação");
-                    bool good = Security.Verify(Security.Create("Senha-teste-123456"), Encoding.UTF8.GetString(packet.Bytes));
+                    bool good = Security.Verify(Security.Create("Senha-teste-123456"), Encoding.UTF8.GetString(packet.Payload));
                     await wire.Text(2, good ? "OK" : "DENIED", timeout.Token);
                 });
                 using var client = new TcpClient(); await client.ConnectAsync(IPAddress.Loopback, port, timeout.Token);
@@ -171,7 +171,7 @@ static class SelfTest
                     catch (Exception e) { try { await server; } catch (Exception serverError) { throw new AggregateException(e, serverError); } throw; }
                     using var wire = new Wire(ssl); await wire.Text(1, valid ? "Senha-teste-123456" : "errada", timeout.Token);
                     var packet = await wire.Read(timeout.Token);
-                    if (Encoding.UTF8.GetString(packet.Bytes) != (valid ? "OK" : "DENIED")) throw new Exception("Falha de autenticação TLS");
+                    if (Encoding.UTF8.GetString(packet.Payload) != (valid ? "OK" : "DENIED")) throw new Exception("Falha de autenticação TLS");
                     await server;
                 }
             }
