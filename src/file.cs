@@ -18,7 +18,7 @@ internal static class RemoteFiles
     /// </summary>
     public static string Resolve(string relative)
     {
-        string? documents = Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments);
+        string? documents = PublicDocuments;
         if (string.IsNullOrEmpty(documents) || relative.Length > 1000)
             throw new IOException("Documentos Públicos indisponível.");
         string path = documents;
@@ -38,6 +38,12 @@ internal static class RemoteFiles
         }
         return path;
     }
+    /// <summary>
+    /// Windows' Public Documents; where the system has none (Mono on Linux), the user's Public
+    /// folder stands for it.
+    /// </summary>
+    public static string PublicDocuments => Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments) is { Length: > 0 } documents
+        ? documents : Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Public")).FullName;
     public static RemoteDirectory Browse(string relative) => IncomingFiles.AsDesktopUser(() =>
     {
         // Take runs before the sort, so with more than 150 entries the listing keeps the first 150
@@ -146,7 +152,7 @@ internal sealed class IncomingFiles : IDisposable
         ownsFolder = !exact && remoteFolder == null;
         folder = AsDesktopUser(() =>
         {
-            string? documents = destination ?? Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments);
+            string? documents = destination ?? RemoteFiles.PublicDocuments;
             if (string.IsNullOrEmpty(documents)) throw new IOException("Documentos Públicos indisponível.");
             if (remoteFolder != null) return RemoteFiles.Resolve(remoteFolder);
             if (exact) return documents;
