@@ -6,5 +6,6 @@
 set -euo pipefail
 crt=${1:-${XDG_DATA_HOME:-$HOME/.local/share}/fennovo-relay/relay.crt}
 [ -f "$crt" ] || { echo "Certificado não encontrado: $crt (inicie o relay primeiro)" >&2; exit 1; }
-cert-sync --quiet --user "$crt"
+# As root, into the machine's store (every user and HOME); otherwise into the user's.
+if [ "$(id -u)" = 0 ]; then cert-sync --quiet "$crt"; else cert-sync --quiet --user "$crt"; fi
 echo "Mono confia em $crt"

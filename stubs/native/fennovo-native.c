@@ -1,10 +1,10 @@
 /*
- * Stand-in for the user32.dll and kernel32.dll functions that FennoVo calls, for Mono on Linux
- * (FennoVo.exe.config maps both DLL names to this library). SendInput injects the input into the
+ * Stand-in for the user32.dll and kernel32.dll functions that FennoVo calls, for Mono on Linux:
+ * built as libuser32.so and libkernel32.so beside the program, which is where Mono looks for them. SendInput injects the input into the
  * X display with XTest; the desktop and low-level hook functions stand in for Windows features
  * that an X display does not have (there is no secure desktop, and Xvfb has no physical input to
  * block), so they only let the program's code run.
- *   built by src/FennoVo.csproj: gcc -shared -fPIC -O2 -o libfennovo-native.so fennovo-native.c -lX11 -lXtst
+ *   built by src/FennoVo.csproj: gcc -shared -fPIC -O2 -o libuser32.so fennovo-native.c -lX11 -lXtst
  */
 #include <stdint.h>
 #include <stddef.h>

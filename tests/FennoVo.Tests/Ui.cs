@@ -17,39 +17,73 @@ internal sealed class Ui
     /// <summary>The texts of the message boxes that were shown and closed.</summary>
     public IReadOnlyList<string> Messages => messages;
 
+    // Mono posts every Windows Forms continuation to the thread that first made its
+    // synchronization context, so all tests' windows live on one thread.
+    private static readonly System.Collections.Concurrent.BlockingCollection<Action> work = new();
+    private static readonly Thread thread = StartThread();
+
+    private static Thread StartThread()
+    {
+        var ui = new Thread(() => { foreach (var item in work.GetConsumingEnumerable()) item(); }) { IsBackground = true };
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        return ui;
+    }
+
     public static void Run(Action<Ui> body)
     {
         Exception? failure = null;
-        var thread = new Thread(() =>
+        var ui = new Ui();
+        using var done = new ManualResetEventSlim();
+        work.Add(() =>
         {
-            SynchronizationContext.SetSynchronizationContext(null);
-            var ui = new Ui();
             using var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += (_, _) => ui.AnswerDialogs();
             timer.Start();
             try { body(ui); }
             catch (Exception e) { failure = e; }
-            finally { foreach (var form in Application.OpenForms.Cast<Form>().ToArray()) form.Dispose(); }
+            finally
+            {
+                // The windows close the way the program closes them, which ends hosts and sessions.
+                foreach (var main in Application.OpenForms.OfType<MainForm>().ToArray())
+                {
+                    _ = main.ShutdownFromService();
+                    try { Pump(() => main.IsDisposed || !main.Visible); } catch (TimeoutException) { }
+                }
+                foreach (var form in Application.OpenForms.Cast<Form>().ToArray()) form.Dispose();
+                done.Set();
+            }
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        if (failure is not null) throw new Exception(failure.Message, failure);
+        done.Wait();
+        if (failure is not null) throw new Exception(failure.Message + string.Concat(ui.messages.Select(text => " | Mensagem: " + text)), failure);
     }
 
     /// <summary>The next modal dialog other than a message box goes to handle; it returns true when done with it.</summary>
     public void OnDialog(Func<Form, bool> handle) => dialog = handle;
 
-    public static void Pump(Func<bool> until, int seconds = 20)
+    public static void Pump(Func<bool> until, int seconds = 20, [System.Runtime.CompilerServices.CallerLineNumber] int line = 0)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
         while (!until())
         {
-            if (DateTime.UtcNow > end) throw new TimeoutException("A condição esperada não ocorreu.");
+            if (DateTime.UtcNow > end) throw new TimeoutException("Não ocorreu a condição da linha " + line);
             Application.DoEvents();
             Thread.Sleep(20);
         }
         Application.DoEvents();
+    }
+
+    /// <summary>Waits for a task while the windows keep running.</summary>
+    public static void Await(Task task, int seconds = 30)
+    {
+        Pump(() => task.IsCompleted, seconds);
+        task.GetAwaiter().GetResult();
+    }
+
+    public static T Await<T>(Task<T> task, int seconds = 30)
+    {
+        Await((Task)task, seconds);
+        return task.Result;
     }
 
     public static T Find<T>(Control root, Func<T, bool> match) where T : Control =>
@@ -68,5 +102,19 @@ internal sealed class Ui
             if (text is not null) { messages.Add((string)text.GetValue(form)!); form.Close(); }
             else if (dialog is not null && dialog(form)) dialog = null;
         }
+    }
+}
+
+/// <summary>Gives each test its own settings and history (the user's folder under XDG_CONFIG_HOME).</summary>
+public abstract class WindowTest : IDisposable
+{
+    private readonly string settings = Path.Combine(Path.GetTempPath(), "fennovo-settings-" + Guid.NewGuid().ToString("N"));
+
+    protected WindowTest() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", settings);
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
+        if (Directory.Exists(settings)) Directory.Delete(settings, true);
     }
 }
