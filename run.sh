@@ -11,7 +11,7 @@ trap 'for pid in "${started[@]}"; do kill "$pid" 2>/dev/null || true; done' EXIT
 
 install() {
   local need=()
-  for package in mono-complete libgdiplus xvfb libx11-dev libxtst-dev gcc; do
+  for package in mono-complete libgdiplus xvfb openbox libx11-dev libxtst-dev gcc; do
     dpkg -s "$package" >/dev/null 2>&1 || need+=("$package")
   done
   if [ ${#need[@]} -gt 0 ]; then
@@ -24,6 +24,9 @@ display() {
     export DISPLAY=:${FENNOVO_XVFB:-97}
     Xvfb "$DISPLAY" -screen 0 1280x1024x24 -nolisten tcp >/dev/null 2>&1 & started+=($!)
     sleep 2
+    # A window manager, so that windows are activated and take the keyboard as on a desktop.
+    openbox >/dev/null 2>&1 & started+=($!)
+    sleep 1
   fi
 }
 

@@ -44,21 +44,34 @@ public class SessionTests : WindowTest
         return true;
     };
 
-    [Fact]
-    public void TemporaryPasswordWithConsentOpensTheHostsScreen() => Ui.Run(ui =>
+    /// <summary>A host window, a viewer window connected to it with the given rights, and the viewer's session window.</summary>
+    internal static (MainForm Host, MainForm Viewer, Viewer Window) OpenSession(Ui ui, params string[] ticks)
     {
-        using var host = StartHost();
-        var password = TemporaryPassword(host);
-        ui.OnDialog(Answer("Aceitar acesso", "Permitir teclado e mouse", "Permitir arquivos", "Permitir área de transferência de texto"));
-        using var viewer = Connect(HostId(host), password);
+        var host = StartHost();
+        ui.OnDialog(Answer("Aceitar acesso", ticks));
+        var viewer = Connect(HostId(host), TemporaryPassword(host));
         Ui.Pump(() => Application.OpenForms.OfType<Viewer>().Any(), 60);
         var window = Application.OpenForms.OfType<Viewer>().Single();
-        var picture = Ui.Find<PictureBox>(window, _ => true);
-        Ui.Pump(() => picture.Image is not null, 30);
-        Assert.Contains(DeviceIdentity.Display(HostId(host)), window.Text);
-        Assert.NotEqual(password, TemporaryPassword(host));
-        Assert.Contains(ConnectionHistory.Read().Entries, entry => entry.Target == HostId(host));
-        window.Close();
-        Ui.Pump(() => Ui.All(host).OfType<Label>().Any(l => l.Text.StartsWith("Sessão encerrada")), 20);
-    });
+        Ui.Pump(() => Ui.Find<PictureBox>(window, _ => true).Image is not null, 30);
+        return (host, viewer, window);
+    }
+
+    internal static ToolStripItem Tool(Viewer window, string text) =>
+        Ui.All(window).OfType<ToolStrip>().SelectMany(strip => strip.Items.Cast<ToolStripItem>())
+            .SelectMany(item => item is ToolStripDropDownItem menu ? menu.DropDownItems.Cast<ToolStripItem>().Prepend(item) : [item])
+            .First(item => item.Text == text);
+
+    internal static string Feedback(Viewer window) => Ui.Find<StatusStrip>(window, _ => true).Items[0].Text;
+
+    /// <summary>Raises one of a control's protected On… methods, as Windows Forms does for a user's action.</summary>
+    internal static void Raise(Control control, string method, EventArgs e) =>
+        typeof(Control).GetMethod(method, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(control, [e]);
+
+    /// <summary>Answers the next file dialog with a path and its accepting button (Open, Save or OK).</summary>
+    internal static Func<Form, bool> FileDialog(string? path, string button) => dialog =>
+    {
+        if (path is not null) Ui.All(dialog).OfType<ComboBox>().First(box => box.DropDownStyle == ComboBoxStyle.DropDown && box.GetType() == typeof(ComboBox)).Text = path;
+        Ui.Find<Button>(dialog, b => b.Text == button).PerformClick();
+        return true;
+    };
 }

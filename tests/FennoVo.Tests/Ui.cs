@@ -13,6 +13,7 @@ internal sealed class Ui
 {
     private readonly List<string> messages = [];
     private Func<Form, bool>? dialog;
+    private readonly Dictionary<Form, DateTime> seen = [];
 
     /// <summary>The texts of the message boxes that were shown and closed.</summary>
     public IReadOnlyList<string> Messages => messages;
@@ -100,7 +101,16 @@ internal sealed class Ui
         {
             var text = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
             if (text is not null) { messages.Add((string)text.GetValue(form)!); form.Close(); }
-            else if (dialog is not null && dialog(form)) dialog = null;
+            else if (dialog is { } handle)
+            {
+                // Answered from the message queue, not inside this tick, so that what the answer
+                // opens (another dialog, a message box) is answered by later ticks.
+                dialog = null;
+                form.BeginInvoke(new Action(() => { if (!handle(form)) dialog ??= handle; }));
+            }
+            // A dialog that nobody answers would hold the test forever: it is closed and reported.
+            else if (!seen.TryGetValue(form, out var since)) seen[form] = DateTime.UtcNow;
+            else if (DateTime.UtcNow - since > TimeSpan.FromSeconds(45)) { messages.Add("Diálogo sem resposta: " + form.Text); form.Close(); }
         }
     }
 }
