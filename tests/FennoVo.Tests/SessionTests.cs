@@ -70,6 +70,7 @@ public class SessionTests : WindowTest
     /// <summary>Answers the next file dialog with a path and its accepting button (Open, Save or OK).</summary>
     internal static Func<Form, bool> FileDialog(string? path, string button) => dialog =>
     {
+        if (Ui.All(dialog).OfType<TreeView>().FirstOrDefault() is { } folders) folders.SelectedNode = folders.Nodes[0];
         if (path is not null) Ui.All(dialog).OfType<ComboBox>().First(box => box.DropDownStyle == ComboBoxStyle.DropDown && box.GetType() == typeof(ComboBox)).Text = path;
         Ui.Find<Button>(dialog, b => b.Text == button).PerformClick();
         return true;

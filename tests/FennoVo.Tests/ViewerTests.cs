@@ -104,6 +104,7 @@ public class ViewerTests : WindowTest
             Ui.Find<Button>(browser, button => button.Text == "Abrir pasta").PerformClick();
             Ui.Pump(() => list.Items.Count == 1 && list.Items[0].Text == name);
             list.Items[0].Selected = true;
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
             ui.OnDialog(FileDialog(null, "OK"));
             Ui.Find<Button>(browser, button => button.Text == "Baixar selecionados").PerformClick();
             Ui.Pump(() => Feedback(window).StartsWith("Download concluído · "), 30);
@@ -112,20 +113,17 @@ public class ViewerTests : WindowTest
             File.Delete(downloaded);
 
             // A large download is cancelled with "Cancelar transferência".
-            File.WriteAllBytes(Path.Combine(folders[0], "grande.bin"), new byte[256 * 1024 * 1024]);
+            File.WriteAllBytes(Path.Combine(folders[0], "grande.bin"), new byte[64 * 1024 * 1024]);
             Ui.Find<Button>(browser, button => button.Text == "Acima").PerformClick();
             Ui.Pump(() => list.Items.Cast<ListViewItem>().Any(item => item.Text == folderName));
-            browser.Invoke(new Action(() => { }));
             list.Items.Cast<ListViewItem>().Single(item => item.Text == folderName).Selected = true;
             Ui.Find<Button>(browser, button => button.Text == "Abrir pasta").PerformClick();
             Ui.Pump(() => list.Items.Cast<ListViewItem>().Any(item => item.Text == "grande.bin"));
             list.Items.Cast<ListViewItem>().Single(item => item.Text == "grande.bin").Selected = true;
             ui.OnDialog(FileDialog(null, "OK"));
             Ui.Find<Button>(browser, button => button.Text == "Baixar selecionados").PerformClick();
-            Ui.Pump(() => Feedback(window).StartsWith("Arquivo") || Feedback(window).StartsWith("Enviando") || Feedback(window).Contains("recebido"), 30);
             Tool(window, "Cancelar transferência").PerformClick();
-            Ui.Pump(() => Feedback(window).StartsWith("Download"), 30);
-            Assert.Contains(Feedback(window), new[] { "Download: cancelado.", "Download interrompido." });
+            Ui.Pump(() => Feedback(window) is "Download: cancelado." or "Download interrompido.", 30);
         }
         finally
         {
@@ -174,8 +172,8 @@ public class ViewerTests : WindowTest
         Ui.Pump(() => Status(host).Text.StartsWith("Sessão ativa"), 30);
 
         window.Close();
-        Ui.Pump(() => Status(host).Text.StartsWith("Sessão encerrada") || Status(host).Text.StartsWith("Disponível"), 30);
-        var status = Ui.Find<Label>(viewer, label => label.Text.Contains("conex") && label.Text != Status(viewer).Text);
+        Ui.Pump(() => Status(host).Text.StartsWith("Disponível"), 30);
+        var status = Ui.Find<Label>(viewer, label => label.Text == "Nenhuma conexão de saída." || label.Text.EndsWith("de conexão."));
         Ui.Pump(() => status.Text == "Nenhuma conexão de saída.");
 
         // "Parar / desconectar todas" ends every outbound session and closes its window.
