@@ -31,7 +31,7 @@ public class ViewerTests : WindowTest
         var (host, viewer, window) = OpenSession(ui, "Permitir teclado e mouse", "Permitir área de transferência de texto");
         Assert.Equal("WelveRel • " + DeviceIdentity.Display(HostId(host)), window.Text);
         Assert.Contains(ConnectionHistory.Read().Entries, entry => entry.Target == HostId(host));
-        Ui.Pump(() => Ui.Find<StatusStrip>(window, _ => true).Items[1].Text.Contains(" fps  ·  "), 30);
+        Ui.Pump(() => Ui.Find<StatusStrip>(window, _ => true).Items[1].Text.Contains(" ms  ·  ") && Ui.Find<StatusStrip>(window, _ => true).Items[1].Text.Contains(" fps  ·  "), 30);
 
         window.Activate();
         Ui.Pump(() => Form.ActiveForm == window);
