@@ -67,12 +67,12 @@ public class SessionTests : WindowTest
     internal static void Raise(Control control, string method, EventArgs e) =>
         typeof(Control).GetMethod(method, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(control, [e]);
 
-    /// <summary>Answers the next file dialog with a path and its accepting button (Open, Save or OK).</summary>
-    internal static Func<Form, bool> FileDialog(string? path, string button) => dialog =>
+    /// <summary>Answers the folder dialog with its first folder (the user's Desktop) and OK.</summary>
+    internal static Func<Form, bool> FolderDialog() => dialog =>
     {
-        if (Ui.All(dialog).OfType<TreeView>().FirstOrDefault() is { } folders) folders.SelectedNode = folders.Nodes[0];
-        if (path is not null) Ui.All(dialog).OfType<ComboBox>().First(box => box.DropDownStyle == ComboBoxStyle.DropDown && box.GetType() == typeof(ComboBox)).Text = path;
-        Ui.Find<Button>(dialog, b => b.Text == button).PerformClick();
+        var folders = Ui.Find<TreeView>(dialog, _ => true);
+        folders.SelectedNode = folders.Nodes[0];
+        Ui.Find<Button>(dialog, b => b.Text == "OK").PerformClick();
         return true;
     };
 }

@@ -105,7 +105,7 @@ public class ViewerTests : WindowTest
             Ui.Pump(() => list.Items.Count == 1 && list.Items[0].Text == name);
             list.Items[0].Selected = true;
             Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
-            ui.OnDialog(FileDialog(null, "OK"));
+            ui.OnDialog(FolderDialog());
             Ui.Find<Button>(browser, button => button.Text == "Baixar selecionados").PerformClick();
             Ui.Pump(() => Feedback(window).StartsWith("Download concluído · "), 30);
             var downloaded = Path.Combine(Feedback(window).Substring("Download concluído · ".Length), name);
@@ -120,7 +120,7 @@ public class ViewerTests : WindowTest
             Ui.Find<Button>(browser, button => button.Text == "Abrir pasta").PerformClick();
             Ui.Pump(() => list.Items.Cast<ListViewItem>().Any(item => item.Text == "grande.bin"));
             list.Items.Cast<ListViewItem>().Single(item => item.Text == "grande.bin").Selected = true;
-            ui.OnDialog(FileDialog(null, "OK"));
+            ui.OnDialog(FolderDialog());
             Ui.Find<Button>(browser, button => button.Text == "Baixar selecionados").PerformClick();
             Tool(window, "Cancelar transferência").PerformClick();
             Ui.Pump(() => Feedback(window) is "Download: cancelado." or "Download interrompido.", 30);
