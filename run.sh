@@ -11,7 +11,7 @@ trap 'for pid in "${started[@]}"; do kill "$pid" 2>/dev/null || true; done' EXIT
 
 install() {
   local need=()
-  for package in mono-complete libgdiplus xvfb openbox libx11-dev libxtst-dev gcc; do
+  for package in mono-complete libgdiplus xvfb openbox libx11-dev libxtst-dev gcc xclip; do
     dpkg -s "$package" >/dev/null 2>&1 || need+=("$package")
   done
   if [ ${#need[@]} -gt 0 ]; then

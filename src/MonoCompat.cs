@@ -168,6 +168,18 @@ namespace FennoVo
             }
         }
 
+        extension(Clipboard)
+        {
+            /// <summary>
+            /// The files on the clipboard. For files another program copied (a text/uri-list), Mono's
+            /// GetFileDropList is null and GetText holds their file:// lines.
+            /// </summary>
+            public static string[] GetFileDropPaths() =>
+                Clipboard.GetFileDropList()?.Cast<string>().ToArray()
+                ?? Clipboard.GetText().Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries)
+                    .Where(line => line.StartsWith("file://", StringComparison.Ordinal)).Select(line => new Uri(line).LocalPath).ToArray();
+        }
+
         extension(TextBox box)
         {
             /// <summary>Grey text shown over an empty box that does not have the focus.</summary>

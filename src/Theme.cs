@@ -30,7 +30,7 @@ internal static class Theme
     public static Surface Field(TextBox field, int height)
     {
         var frame = new Surface { Height = height, Anchor = AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Top, Padding = new(10, 0, 10, 0) };
-        field.BorderStyle = BorderStyle.None; field.BackColor = Color.White;
+        field.BorderStyle = BorderStyle.None; field.BackColor = Color.White; field.Dock = DockStyle.None;
         frame.Controls.Add(field);
         frame.Layout += (_, _) => field.SetBounds(frame.Padding.Left, Math.Max(0, (frame.ClientSize.Height - field.Height) / 2),
             Math.Max(0, frame.ClientSize.Width - frame.Padding.Horizontal), field.Height);

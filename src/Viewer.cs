@@ -214,9 +214,8 @@ internal sealed class Viewer : Form
         {
             try
             {
-                if (Clipboard.ContainsFileDropList())
+                if (Clipboard.ContainsFileDropList() && Clipboard.GetFileDropPaths() is { Length: > 0 } paths)
                 {
-                    var paths = Clipboard.GetFileDropList().Cast<string>().ToArray();
                     // Release first, because the remote side already saw Ctrl go down and would
                     // otherwise keep it held during the upload.
                     Send("RELEASE");

@@ -94,7 +94,13 @@ public class HostTests : WindowTest
         Ui.Pump(() => Application.OpenForms.OfType<SessionChat>().Any(chat => chat.Visible));
         var chat = Application.OpenForms.OfType<SessionChat>().Single();
         Assert.Contains("Olá, anfitrião", Ui.Find<RichTextBox>(chat, _ => true).Text);
-        Ui.Find<TextBox>(chat, _ => true).Text = "Olá, operador";
+        // A click in the middle of the message field's frame puts the focus in the box.
+        var message = Ui.Find<TextBox>(chat, _ => true);
+        Ui.Find<RichTextBox>(chat, _ => true).Focus();
+        var middle = message.Parent!.PointToScreen(new Point(message.Parent.Width / 2, message.Parent.Height / 2));
+        foreach (var flags in new[] { 0, 2, 4 }) viewer.Send(4, $"M,{middle.X * 65535 / (screen.Width - 1)},{middle.Y * 65535 / (screen.Height - 1)},{flags},0");
+        Ui.Pump(() => message.Focused);
+        message.Text = "Olá, operador";
         Ui.Find<Button>(chat, button => button.Text == "Enviar").PerformClick();
         Assert.Equal("Olá, operador", viewer.NextText(6));
 
@@ -104,6 +110,10 @@ public class HostTests : WindowTest
         Clipboard.SetText("texto do anfitrião");
         viewer.Send(21, []);
         Assert.Equal("texto do anfitrião", viewer.NextText(21));
+        // Another program's text, once the session has set the clipboard: Mono can't read it (README), and says so.
+        CopyInOtherProgram("vindo do anfitriao");
+        viewer.Send(21, []);
+        Assert.NotEmpty(viewer.NextText(7));
 
         viewer.Send(8, "LOCAL_INPUT_OFF");
         Assert.Equal("Teclado e mouse do anfitrião bloqueados.", viewer.NextText(7));

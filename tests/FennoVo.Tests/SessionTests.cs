@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Text;
 using Xunit;
 
@@ -66,6 +67,22 @@ public class SessionTests : WindowTest
     /// <summary>Raises one of a control's protected On… methods, as Windows Forms does for a user's action.</summary>
     internal static void Raise(Control control, string method, EventArgs e) =>
         typeof(Control).GetMethod(method, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(control, [e]);
+
+    /// <summary>Another program (xclip) takes this display's clipboard with the text under the target, as an editor or a file manager does.</summary>
+    internal static void CopyInOtherProgram(string text, string target = "UTF8_STRING")
+    {
+        var file = Path.GetTempFileName();
+        File.WriteAllText(file, text);
+        string Xclip(string arguments) => Ui.Await(Task.Run(() =>
+        {
+            using var xclip = Process.Start(new ProcessStartInfo("xclip", "-selection clipboard " + arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
+            // Only -o ends by itself; -i leaves a child that serves the clipboard until another program takes it.
+            return arguments.StartsWith("-o") ? xclip.StandardOutput.ReadToEnd() : "";
+        }));
+        Xclip($"-i -t {target} \"{file}\"");
+        Ui.Pump(() => Xclip($"-o -t {target}") == text);
+        File.Delete(file);
+    }
 
     /// <summary>Answers the folder dialog with its first folder (the user's Desktop) and OK.</summary>
     internal static Func<Form, bool> FolderDialog() => dialog =>

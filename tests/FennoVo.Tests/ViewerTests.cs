@@ -86,11 +86,25 @@ public class ViewerTests : WindowTest
             folders.Add(Received());
             Assert.Equal("enviado pelo operador", File.ReadAllText(Path.Combine(Received(), name)));
 
-            Clipboard.SetFileDropList([local]);
+            // Ctrl+V with a text that another program copied is a key for the host; with files that a
+            // file manager copied, an upload pasted on the host. Both come before this process (the host)
+            // sets the clipboard, as Mono reads another program's clipboard only until then (README).
             window.Activate();
             Ui.Pump(() => Form.ActiveForm == window);
-            var message = new Message();
-            typeof(Viewer).GetMethod("ProcessCmdKey", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(window, [message, Keys.Control | Keys.V]);
+            bool CtrlV() => (bool)typeof(Viewer).GetMethod("ProcessCmdKey", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(window, [new Message(), Keys.Control | Keys.V]);
+            CopyInOtherProgram("ola");
+            Assert.False(CtrlV());
+            Raise(window, "OnKeyDown", new KeyEventArgs(Keys.Control | Keys.V));
+            Raise(window, "OnKeyUp", new KeyEventArgs(Keys.Control | Keys.V));
+            // Control off, so that the key the host types into this display is not sent back to it.
+            var control = Ui.Find<CheckBox>(window, box => box.Text == "Teclado e mouse (F12 pausa)");
+            control.Checked = false;
+            var typed = new List<Keys>();
+            window.KeyDown += (_, e) => typed.Add(e.KeyCode);
+            Ui.Pump(() => typed.Contains(Keys.V));
+            control.Checked = true;
+            CopyInOtherProgram(new Uri(local).AbsoluteUri + "\r\n", "text/uri-list");
+            Assert.True(CtrlV());
             Ui.Pump(() => Feedback(window).EndsWith("colado(s) na área de transferência."), 30);
             folders.Add(Received());
 
