@@ -2,6 +2,7 @@ using System.Reflection;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("FennoVo.Tests.ClipboardFirst", "FennoVo.Tests")]
 
 namespace FennoVo.Tests;
 
@@ -127,4 +128,17 @@ public abstract class WindowTest : IDisposable
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
         if (Directory.Exists(settings)) Directory.Delete(settings, true);
     }
+}
+
+/// <summary>
+/// Runs the viewer's Ctrl+V test before every other: Mono reads what another program copies only
+/// until this process has set its clipboard (README), which the other tests do.
+/// </summary>
+public sealed class ClipboardFirst : ITestCollectionOrderer, Xunit.Sdk.ITestCaseOrderer
+{
+    public IEnumerable<Xunit.Abstractions.ITestCollection> OrderTestCollections(IEnumerable<Xunit.Abstractions.ITestCollection> collections) =>
+        collections.OrderBy(collection => !collection.DisplayName.EndsWith(nameof(ViewerTests)));
+
+    public IEnumerable<T> OrderTestCases<T>(IEnumerable<T> cases) where T : Xunit.Abstractions.ITestCase =>
+        cases.OrderBy(test => test.TestMethod.Method.Name != nameof(ViewerTests.FilesAreSentReceivedAndBrowsedFromTheSessionWindow));
 }

@@ -4,6 +4,7 @@ using static FennoVo.Tests.SessionTests;
 namespace FennoVo.Tests;
 
 /// <summary>The viewer side: a viewer window of this program connected to a host window.</summary>
+[TestCaseOrderer("FennoVo.Tests.ClipboardFirst", "FennoVo.Tests")]
 public class ViewerTests : WindowTest
 {
     [Fact]
@@ -88,7 +89,7 @@ public class ViewerTests : WindowTest
 
             // Ctrl+V with a text that another program copied is a key for the host; with files that a
             // file manager copied, an upload pasted on the host. Both come before this process (the host)
-            // sets the clipboard, as Mono reads another program's clipboard only until then (README).
+            // sets the clipboard (ClipboardFirst).
             window.Activate();
             Ui.Pump(() => Form.ActiveForm == window);
             bool CtrlV() => (bool)typeof(Viewer).GetMethod("ProcessCmdKey", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(window, [new Message(), Keys.Control | Keys.V]);
