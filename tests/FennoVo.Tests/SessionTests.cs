@@ -73,14 +73,11 @@ public class SessionTests : WindowTest
     {
         var file = Path.GetTempFileName();
         File.WriteAllText(file, text);
-        string Xclip(string arguments) => Ui.Await(Task.Run(() =>
-        {
-            using var xclip = Process.Start(new ProcessStartInfo("xclip", "-selection clipboard " + arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
-            // Only -o ends by itself; -i leaves a child that serves the clipboard until another program takes it.
-            return arguments.StartsWith("-o") ? xclip.StandardOutput.ReadToEnd() : "";
-        }));
-        Xclip($"-i -t {target} \"{file}\"");
-        Ui.Pump(() => Xclip($"-o -t {target}") == text);
+        // Output redirected, so that the child xclip leaves to serve the clipboard does not hold the test host's.
+        Process Xclip(string arguments) => Process.Start(new ProcessStartInfo("xclip", "-selection clipboard " + arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
+        Xclip($"-i -t {target} \"{file}\"").Dispose();
+        // That child takes the clipboard after xclip returns: it is ready once it answers with the text.
+        Ui.Pump(() => Ui.Await(Task.Run(() => { using var output = Xclip($"-o -t {target}"); return output.StandardOutput.ReadToEnd(); })) == text);
         File.Delete(file);
     }
 
