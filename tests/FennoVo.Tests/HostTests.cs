@@ -85,7 +85,9 @@ public class HostTests : WindowTest
         target.Show(); box.Focus();
         var centre = box.PointToScreen(new Point(box.Width / 2, box.Height / 2));
         var screen = Screen.PrimaryScreen.Bounds;
-        viewer.Send(4, $"M,{centre.X * 65535 / (screen.Width - 1)},{centre.Y * 65535 / (screen.Height - 1)},0,0");
+        // A pointer packet: the position on this screen scaled to 0..65535, then the button flags.
+        void Pointer(Point at, int flags) => viewer.Send(4, $"M,{at.X * 65535 / (screen.Width - 1)},{at.Y * 65535 / (screen.Height - 1)},{flags},0");
+        Pointer(centre, 0);
         Ui.Pump(() => Math.Abs(Cursor.Position.X - centre.X) <= 1 && Math.Abs(Cursor.Position.Y - centre.Y) <= 1);
         viewer.Send(4, "K,65,1"); viewer.Send(4, "K,65,0");
         Ui.Pump(() => box.Text == "a");
@@ -98,7 +100,7 @@ public class HostTests : WindowTest
         var message = Ui.Find<TextBox>(chat, _ => true);
         Ui.Find<RichTextBox>(chat, _ => true).Focus();
         var middle = message.Parent!.PointToScreen(new Point(message.Parent.Width / 2, message.Parent.Height / 2));
-        foreach (var flags in new[] { 0, 2, 4 }) viewer.Send(4, $"M,{middle.X * 65535 / (screen.Width - 1)},{middle.Y * 65535 / (screen.Height - 1)},{flags},0");
+        foreach (var flags in new[] { 0, 2, 4 }) Pointer(middle, flags);
         Ui.Pump(() => message.Focused);
         message.Text = "Olá, operador";
         Ui.Find<Button>(chat, button => button.Text == "Enviar").PerformClick();
