@@ -56,6 +56,7 @@ case "${1:-}" in
     ;;
   relay)
     shift
+    install
     exec dotnet run --project stubs/relay -- "$@"
     ;;
   *) sed -n '2,5p' "$0"; exit 2 ;;
