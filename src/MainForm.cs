@@ -405,7 +405,7 @@ internal sealed partial class MainForm : Form
             if (!request.Internet)
             {
                 // LAN mode needs a fingerprint pasted by the user: 64 hex characters after spaces
-                // and colons are removed. Over the relay the pin callback can supply it.
+                // and colons are removed. Over the relay the pin callback supplies it if empty.
                 if (expected.Length != 64 || expected.Any(character => !Uri.IsHexDigit(character)))
                     throw new IOException("Copie a impressão SHA-256 exibida no anfitrião.");
             }
@@ -417,14 +417,14 @@ internal sealed partial class MainForm : Form
             using var _ = client;
             Stream stream;
             if (request.Internet)
-                stream = await Relay.Open(request.Relay, owner.device, false, request.Target, endpoint => { }, request_ct.Token, null, null, "", pin => expected = pin);
+                stream = await Relay.Open(request.Relay, owner.device, false, request.Target, endpoint => { }, request_ct.Token, null, null, "", pin => { if (expected.Length == 0) expected = pin; });
             else
             {
                 await client!.ConnectAsync(IPAddress.Parse(request.Target), request.Port, request_ct.Token);
                 stream = client.GetStream();
             }
             using var __ = stream;
-            // This is checked after Relay.Open because the pin callback may have replaced
+            // This is checked after Relay.Open because the pin callback may have supplied
             // expected. Without a full 64-character pin, TLS is never attempted.
             if (expected.Length != 64) throw new IOException("Atualize o anfitrião para validar automaticamente sua identidade.");
             using var tls = new SslStream(stream, false, (_, cert, _, _) =>

@@ -18,6 +18,14 @@ public class ViewerTests : WindowTest
         Connect(HostId(host), "123456789", viewer);
         Ui.Pump(() => status.Text.Contains("Acesso recusado."), 60);
         Assert.Equal(DeviceIdentity.Display(HostId(host)) + " · Acesso recusado. Conecte novamente para solicitar autorização.", status.Text);
+        // A fingerprint that the operator pasted stays the pin: a host with another certificate is
+        // refused before the password goes out, whatever pin the relay reports.
+        var pasted = (TextBox)typeof(MainForm).GetField("fingerprint", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(viewer)!;
+        pasted.Text = new string('0', 64);
+        Ui.Pump(() => Status(host).Text.StartsWith("Disponível"), 30);
+        Connect(HostId(host), TemporaryPassword(host), viewer);
+        Ui.Pump(() => status.Text.StartsWith(DeviceIdentity.Display(HostId(host)) + " · ") && !status.Text.EndsWith("autorização…"), 60);
+        Assert.DoesNotContain("Acesso recusado.", status.Text);
         // Once this computer has its own ID, that ID is refused as a target.
         Ui.Find<TextBox>(viewer, box => box.Text == "wss://relay.example/relay" || box.Text.StartsWith("wss://localhost")).Text = Environment.GetEnvironmentVariable("FENNOVO_RELAY_URL")!;
         Ui.Find<Button>(viewer, button => button.Text == "Iniciar anfitrião").PerformClick();
