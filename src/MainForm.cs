@@ -401,7 +401,7 @@ internal sealed partial class MainForm : Form
         public async Task Connect()
         {
             var expected = request.Fingerprint;
-            bool advanced = false, rt = false, ext = false;
+            bool advanced = false, realtime = false, extended = false;
             if (!request.Internet)
             {
                 // LAN mode needs a fingerprint pasted by the user: 64 hex characters after spaces
@@ -409,18 +409,18 @@ internal sealed partial class MainForm : Form
                 if (expected.Length != 64 || expected.Any(character => !Uri.IsHexDigit(character)))
                     throw new IOException("Copie a impressão SHA-256 exibida no anfitrião.");
             }
-            using var request_ct = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            using var requestTimeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
             // A new connection gets 20 seconds to reach TLS and send the request; a resume gets 10
             // seconds.
-            request_ct.CancelAfter(TimeSpan.FromSeconds(resume.Length == 0 ? 20 : 10));
+            requestTimeout.CancelAfter(TimeSpan.FromSeconds(resume.Length == 0 ? 20 : 10));
             TcpClient? client = request.Internet ? null : new TcpClient { NoDelay = true };
             using var _ = client;
             Stream stream;
             if (request.Internet)
-                stream = await Relay.Open(request.Relay, owner.device, false, request.Target, endpoint => { }, request_ct.Token, null, null, "", pin => { if (expected.Length == 0) expected = pin; });
+                stream = await Relay.Open(request.Relay, owner.device, false, request.Target, _ => { }, requestTimeout.Token, null, null, "", pin => { if (expected.Length == 0) expected = pin; });
             else
             {
-                await client!.ConnectAsync(IPAddress.Parse(request.Target), request.Port, request_ct.Token);
+                await client!.ConnectAsync(IPAddress.Parse(request.Target), request.Port, requestTimeout.Token);
                 stream = client.GetStream();
             }
             using var __ = stream;
@@ -434,19 +434,19 @@ internal sealed partial class MainForm : Form
                 if (cert is null || Security.Fingerprint(cert) != expected) return false;
                 using var remote = X509CertificateLoader.LoadCertificate(cert.GetRawCertData());
                 advanced = Security.SupportsAdvanced(remote);
-                ext = rt = advanced;
+                extended = realtime = advanced;
                 return true;
             });
-            await tls.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = "FennoVo", EnabledSslProtocols = System.Security.Authentication.SslProtocols.Tls12 | System.Security.Authentication.SslProtocols.Tls13 }, request_ct.Token);
+            await tls.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = "FennoVo", EnabledSslProtocols = System.Security.Authentication.SslProtocols.Tls12 | System.Security.Authentication.SslProtocols.Tls13 }, requestTimeout.Token);
             using var wire = new Wire(tls);
             // A resume token can be used only with a host that supports advanced mode; older hosts
             // make the attempt fail instead of silently starting fresh.
             if (resume.Length > 0 && !advanced) throw new IOException("O anfitrião não oferece retomada de sessão.");
             string password = outbound.TakePassword();
             // The opcode picks the request format: 18 with JSON password and resume for advanced
-            // hosts, 1 with the bare password otherwise. rt and ext always equal advanced, so 16
+            // hosts, 1 with the bare password otherwise. realtime and extended always equal advanced, so 16
             // and 5 are never chosen.
-            await wire.Text(advanced ? (byte)18 : rt ? (byte)16 : ext ? (byte)5 : (byte)1, advanced ? JsonSerializer.Serialize(new AccessRequest(password, resume)) : password, request_ct.Token);
+            await wire.Text(advanced ? (byte)18 : realtime ? (byte)16 : extended ? (byte)5 : (byte)1, advanced ? JsonSerializer.Serialize(new AccessRequest(password, resume)) : password, requestTimeout.Token);
             if (viewer is null) owner.viewerStatus.Text = request.Display + " · aguardando autorização…";
             using var authorization = CancellationTokenSource.CreateLinkedTokenSource(ct);
             // The 40-second wait covers the host user's 30-second consent prompt plus network
@@ -455,22 +455,22 @@ internal sealed partial class MainForm : Form
             var response = await wire.Read(authorization.Token);
             // Any answer other than type 2 "OK" clears the resume token, so the next try asks for
             // consent again instead of resuming.
-            if (response.Item1 != 2 || Encoding.UTF8.GetString(response.Item2) != "OK") { resume = ""; throw new IOException("Acesso recusado. Conecte novamente para solicitar autorização."); }
+            if (response.Type != 2 || Encoding.UTF8.GetString(response.Payload) != "OK") { resume = ""; throw new IOException("Acesso recusado. Conecte novamente para solicitar autorização."); }
             SessionDetails? details = null;
             if (advanced)
             {
-                var attestation = await wire.Read(authorization.Token);
+                var detailsPacket = await wire.Read(authorization.Token);
                 // The session details must arrive as type 19 and are capped at 8192 bytes before
                 // JSON parsing.
-                if (attestation.Item1 != 19 || attestation.Item2.Length > 8192) throw new IOException("Detalhes da sessão inválidos.");
-                details = JsonSerializer.Deserialize<SessionDetails>(attestation.Item2) ?? throw new IOException("Detalhes da sessão inválidos.");
+                if (detailsPacket.Type != 19 || detailsPacket.Payload.Length > 8192) throw new IOException("Detalhes da sessão inválidos.");
+                details = JsonSerializer.Deserialize<SessionDetails>(detailsPacket.Payload) ?? throw new IOException("Detalhes da sessão inválidos.");
                 resume = details.Resume;
             }
             using var stop = CancellationTokenSource.CreateLinkedTokenSource(ct);
             // On a reconnect the existing viewer window is reattached to the new wire. Only the
             // first successful connection opens a window and records history.
             bool created = viewer is null;
-            if (created) viewer = new Viewer(wire, stop.Token, stop.Cancel, ext, CloseByOperator);
+            if (created) viewer = new Viewer(wire, stop.Token, stop.Cancel, extended, CloseByOperator);
             viewer!.Attach(wire, stop.Token, stop.Cancel, details);
             if (created)
             {
@@ -480,21 +480,21 @@ internal sealed partial class MainForm : Form
                 owner.RememberConnection(request);
             }
             retryUntil = null; restarting = false;
-            var heartbeat = ext ? SendHeartbeats(wire, stop, advanced) : Task.CompletedTask;
+            var heartbeat = extended ? SendHeartbeats(wire, stop, advanced) : Task.CompletedTask;
             // In extended mode the link is cancelled after 20 seconds with no packet, and each
             // received packet pushes that deadline back.
-            if (ext) stop.CancelAfter(20_000);
+            if (extended) stop.CancelAfter(20_000);
             Exception? failure = null;
             try
             {
                 while (!stop.IsCancellationRequested)
                 {
                     var packet = await wire.Read(stop.Token);
-                    if (ext) stop.CancelAfter(20_000);
+                    if (extended) stop.CancelAfter(20_000);
                     // Type 28 in advanced mode marks a host restart, so the caller can tell the
                     // drop apart from a failure.
-                    if (packet.Item1 == 28 && advanced) restarting = true;
-                    await viewer.Receive(packet, rt);
+                    if (packet.Type == 28 && advanced) restarting = true;
+                    await viewer.Receive(packet, realtime);
                 }
             }
             catch (Exception e) { failure = e; }
