@@ -213,8 +213,8 @@ internal sealed class IncomingFiles : IDisposable
         if (folder == null || output != null || paths.Count == 0)
             throw new IOException("Transferência incompleta.");
         // Copied before Reset clears the list.
-        var result = (folder, new System.Collections.Specialized.StringCollection());
-        foreach (string path in paths) result.Item2.Add(path);
+        var result = (Folder: folder, Files: new System.Collections.Specialized.StringCollection());
+        foreach (string path in paths) result.Files.Add(path);
         Reset();
         return result;
     }

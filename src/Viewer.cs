@@ -181,21 +181,20 @@ internal sealed class Viewer : Form
         var actions = new ToolStripDropDownButton("Comandos");
         foreach (var (caption, command) in new (string, string)[] { ("Enviar Ctrl+Alt+Del", "SAS"), ("Bloquear teclado e mouse do anfitrião", "LOCAL_INPUT_OFF"), ("Liberar teclado e mouse do anfitrião", "LOCAL_INPUT_ON") })
             actions.DropDownItems.Add(caption).Click += async (_, _) => await Command(command);
-        var uploadButton = quickUpload;
-        uploadButton.Click += async (_, _) =>
+        quickUpload.Click += async (_, _) =>
         {
             using var dialog = new OpenFileDialog { Multiselect = true, Title = "Selecionar arquivos para o computador remoto" };
             if (dialog.ShowDialog(this) == DialogResult.OK) await Transfer(dialog.FileNames, false);
         };
         var chatButton = new ToolStripButton("Chat"); chatButton.Click += (_, _) => { if (!chat.Visible) chat.Show(this); chat.Activate(); };
-        bar.Items.AddRange([new ToolStripControlHost(control), new ToolStripSeparator(), uploadButton, chatButton, actions]);
+        bar.Items.AddRange([new ToolStripControlHost(control), new ToolStripSeparator(), quickUpload, chatButton, actions]);
         var footer = new StatusStrip { BackColor = Theme.Canvas, ForeColor = Theme.Ink };
         feedback.Text = "Arraste arquivos para a tela remota ou copie no Explorer e pressione Ctrl+V aqui.";
         footer.Items.Add(feedback);
 
         AddAdvancedToolbar(bar, footer, actions);
         Controls.Add(footer); Controls.Add(bar);
-        uploadButton.Enabled = chatButton.Enabled = actions.Enabled = extended;
+        quickUpload.Enabled = chatButton.Enabled = actions.Enabled = extended;
         if (!extended) feedback.Text = "Atualize o anfitrião para usar arquivos, chat e comandos.";
         picture.AllowDrop = extended;
         picture.DragEnter += (_, e) => e.Effect = !sendingFiles && e.Data?.GetDataPresent(DataFormats.FileDrop) == true ? DragDropEffects.Copy : DragDropEffects.None;
@@ -241,7 +240,7 @@ internal sealed class Viewer : Form
         if (sendingFiles) { feedback.Text = "Aguarde a transferência em andamento."; return; }
         // Every path must be an existing file. Directories fail File.Exists, which is why the
         // message asks for them to be compressed.
-        if (paths.Length == 0 || paths.Length > 100 || paths.Any(path => !File.Exists(path)))
+        if (paths.Length == 0 || paths.Length > IncomingFiles.MaxFiles || paths.Any(path => !File.Exists(path)))
         {
             feedback.Text = "Selecione de 1 a 100 arquivos. Pastas devem ser compactadas primeiro.";
             return;
@@ -458,24 +457,24 @@ internal sealed class Viewer : Form
                     if (browser is { IsDisposed: false })
                         browser.Display(JsonSerializer.Deserialize<RemoteDirectory>(packet.Payload) ?? throw new IOException("Lista remota inválida."));
                     return true;
-                case 12:
+                case WireType.FileStart:
                     // Packet 12 opens a receive session only if the user has picked a folder, so
                     // unsolicited file data is ignored.
                     if (downloadFolder is not null) { incoming?.Dispose(); incoming = new IncomingFiles(downloadFolder); incoming.Begin(null, true); }
                     return true;
-                case 9: incoming?.Start(packet.Payload); return true;
-                case 10: incoming?.Write(packet.Payload); return true;
-                case 11:
+                case WireType.FileBegin: incoming?.Start(packet.Payload); return true;
+                case WireType.FileChunk: incoming?.Write(packet.Payload); return true;
+                case WireType.FileEnd:
                     if (incoming is not null) { incoming.End(); feedback.Text = "Arquivo recebido. Aguardando o restante…"; }
                     return true;
-                case 13:
+                case WireType.FileDone:
                 {
                     if (incoming is null) return true;
                     var result = incoming.Complete(); incoming.Dispose(); incoming = null; downloadFolder = null;
-                    feedback.Text = "Download concluído · " + result.Item1;
+                    feedback.Text = "Download concluído · " + result.Folder;
                     return true;
                 }
-                case 14:
+                case WireType.FileAbort:
                     incoming?.Dispose(); incoming = null; downloadFolder = null; feedback.Text = "Download interrompido.";
                     return true;
                 default: return false;
