@@ -87,11 +87,11 @@ static class SelfTest
                 }
             }
         }
-        var outgoing = Path.Combine(Path.GetTempPath(), "MasterRemoteFiles-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(outgoing);
+        var incomingFolder = Path.Combine(Path.GetTempPath(), "MasterRemoteFiles-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(incomingFolder);
         try
         {
-            using (var files = new IncomingFiles(outgoing))
+            using (var files = new IncomingFiles(incomingFolder))
             {
                 files.Begin();
                 bool escapeRejected = false;
@@ -113,10 +113,10 @@ static class SelfTest
                 files.Dispose();
                 // Disposing mid-transfer must delete the partial file, leaving only the
                 // "amostra.txt" from the earlier transfer.
-                Assert(Directory.GetFileSystemEntries(outgoing).Length == 1, "cancelamento remove arquivo parcial");
+                Assert(Directory.GetFileSystemEntries(incomingFolder).Length == 1, "cancelamento remove arquivo parcial");
             }
         }
-        finally { Directory.Delete(outgoing, true); }
+        finally { Directory.Delete(incomingFolder, true); }
         if (network)
         {
             // TLS failures are recorded and set the exit code rather than throwing, so
