@@ -72,7 +72,7 @@ internal sealed partial class MainForm : Form
     private readonly CheckBox allowRestart = new() { Text = "Autorizar reinício por senha", AutoSize = true };
     private readonly ResumeAccess resumeAccess = new();
     private readonly Label status = new() { Text = "Parado. Nenhuma tela está sendo compartilhada.", AutoSize = true };
-    private readonly TextBox hostInfo = new() { ReadOnly = true, AccessibleName = "Senha temporária" };
+    private readonly TextBox temporaryPasswordField = new() { ReadOnly = true, AccessibleName = "Senha temporária" };
     private readonly Button start = new() { Text = "Iniciar anfitrião", AutoSize = true };
     private readonly Button connect = new() { Text = "Conectar", AutoSize = true };
     private readonly Button stop = new() { Text = "PARAR / DESCONECTAR TODAS", AutoSize = true };
@@ -214,7 +214,7 @@ internal sealed partial class MainForm : Form
     private void RotatePassword()
     {
         temporaryPassword.Rotate();
-        hostInfo.Text = temporaryPassword.Code;
+        temporaryPasswordField.Text = temporaryPassword.Code;
     }
 
     private async Task StopCurrent()
@@ -556,7 +556,7 @@ internal sealed partial class MainForm : Form
         bind.AccessibleName = "Seu ID de acesso";
         AddRow(left, Field(bind, 62, 25, true, Theme.Teal));
         AddRow(left, Theme.Label("Senha temporária", 10, true));
-        AddRow(left, Field(hostInfo, 47, 15, true));
+        AddRow(left, Field(temporaryPasswordField, 47, 15, true));
         AddRow(left, Theme.Label("Muda após cada tentativa de acesso.", 9, foreColor: Theme.Muted));
         start.Text = "Iniciar anfitrião";
         AddRow(left, ActionButton(start, true));
